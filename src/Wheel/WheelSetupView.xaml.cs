@@ -11,6 +11,7 @@ using Microsoft.Win32;
 using DraleTro.Launcher.Wheel.Bindings;
 using DraleTro.Launcher.Wheel.Diagnostics;
 using DraleTro.Launcher.Wheel.Input;
+using GhcType = DraleTro.Launcher.Wheel.Bindings.InputType;
 
 /// <summary>
 /// The wheel and pedal setup screen.
