@@ -730,7 +730,7 @@ public partial class WheelSetupView
 
     private void RowInvert_Click(object sender, RoutedEventArgs e)
     {
-        // The row checkbox is bound to Inverted, so the model has already changed. This only marks
+        // The row checkbox is bound to Invert, so the model has already changed. This only marks
         // it unsaved.
         dirty = true;
         UpdateStatus();
