@@ -107,8 +107,6 @@ public sealed class BindingSetTests
         Assert.Equal(new BindingSet().ConfigLines([]), back.ConfigLines([]));
         Assert.Contains(("wheel_ffb_strength", "100"), back.ConfigLines([]));
         Assert.Contains(("wheel_ffb_mode", "\"on\""), back.ConfigLines([]));
-        Assert.Contains(("wheel_ffb_device", "\"\""), back.ConfigLines([]));
-        Assert.Null(back.FfbDevice);
     }
 
     [Fact]

@@ -90,8 +90,8 @@ public sealed class BindingSet
     private static BindingItem Item(string key, BindKind kind, string label, string prompt)
         => new() { Key = key, Kind = kind, Label = label, Prompt = prompt };
 
-    /// <summary>The config key of a steering or pedal item, "wheel_throttle" for THROTTLE.</summary>
-    private static string AxisKey(BindingItem item) => "wheel_" + item.Key.ToLowerInvariant();
+    /// <summary>The config key named after an item, "wheel_throttle" for THROTTLE.</summary>
+    private static string ConfigKey(string itemKey) => "wheel_" + itemKey.ToLowerInvariant();
 
     public static Device? Resolve(DeviceKey? key, IEnumerable<Device> devices)
         => key is null ? null : devices.FirstOrDefault(key.Is);
@@ -115,7 +115,7 @@ public sealed class BindingSet
 
         foreach (var item in Items) item.ClearInputs();
         foreach (var item in Items.Where(i => i.Kind != BindKind.Button))
-            item.Input = Parse(Text(AxisKey(item)), connected);
+            item.Input = Parse(Text(ConfigKey(item.Key)), connected);
         foreach (var entry in Text("wheel_buttons").Split(',', StringSplitOptions.RemoveEmptyEntries))
         {
             var eq = entry.IndexOf('=');
@@ -125,9 +125,11 @@ public sealed class BindingSet
         }
 
         var ffb = Text("wheel_ffb_device");
-        var ffbDevice = ffb.Trim().Length == 0 ? null : Find(ffb, connected);
+        // "" follows the steering device; DeviceMatches would take it for any device.
+        var follow = string.IsNullOrWhiteSpace(ffb);
+        var ffbDevice = follow ? null : Find(ffb, connected);
         FfbDevice = ffbDevice is null ? null : DeviceKey.Of(ffbDevice);
-        FfbDeviceUnresolved = ffbDevice is null && ffb.Trim().Length > 0 ? ffb : null;
+        FfbDeviceUnresolved = ffbDevice is null && !follow ? ffb : null;
 
         FfbMode = config.TryGetValue("wheel_ffb_mode", out var mode) ? mode : "on";
         FfbStrength = Int("wheel_ffb_strength", 100);
@@ -145,7 +147,7 @@ public sealed class BindingSet
         SteeringDeadzone = Int("wheel_steering_deadzone", 0);
         foreach (var pedal in PedalDeadzones.Keys.ToList())
         {
-            var key = "wheel_" + pedal.ToLowerInvariant() + "_deadzone_";
+            var key = ConfigKey(pedal) + "_deadzone_";
             PedalDeadzones[pedal] = (Int(key + "bottom", 0), Int(key + "top", 0));
         }
     }
@@ -159,7 +161,7 @@ public sealed class BindingSet
         string Bool(bool value) => value ? "true" : "false";
 
         var lines = Items.Where(i => i.Kind != BindKind.Button)
-            .Select(i => (AxisKey(i), TomlString(i.Input is null ? "" : Text(i.Input))))
+            .Select(i => (ConfigKey(i.Key), TomlString(i.Input is null ? "" : Text(i.Input))))
             .ToList();
         lines.Add(("wheel_buttons", TomlString(string.Join(",",
             Buttons.SelectMany(b => b.AllInputs.Select(i => b.Key + "=" + Text(i)))))));
@@ -180,7 +182,7 @@ public sealed class BindingSet
         lines.Add(("wheel_steering_deadzone", Int(SteeringDeadzone)));
         foreach (var (pedal, (bottom, top)) in PedalDeadzones)
         {
-            var key = "wheel_" + pedal.ToLowerInvariant() + "_deadzone_";
+            var key = ConfigKey(pedal) + "_deadzone_";
             lines.Add((key + "bottom", Int(bottom)));
             lines.Add((key + "top", Int(top)));
         }
