@@ -122,6 +122,7 @@ public partial class WheelSetupView
         Log.Write("config in use: " + (configPath ?? "(none)"));
 
         LoadConfig();
+        OnDevicesChanged();
 
         foreach (var card in Cards.Keys)
         {
