@@ -805,15 +805,16 @@ public partial class WheelSetupView
     private async void TestFfb_Click(object sender, RoutedEventArgs e)
     {
         // The steering-device entry has no key, so the test falls back to the steering binding's
-        // device.
-        var key = (FfbDeviceBox!.SelectedItem as FfbChoice)?.Key ?? set.Steering.Input?.Device;
+        // device. An unresolved entry has no key either, and its device is not connected.
+        var choice = FfbDeviceBox!.SelectedItem as FfbChoice;
+        var key = choice?.Key ?? (choice?.Unresolved == null ? set.Steering.Input?.Device : null);
         var device = BindingSet.Resolve(key, devices.Devices);
         FfbTestText!.Visibility = Visibility.Visible;
         FfbTestText.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondaryBrush");
 
         if (device == null)
         {
-            FfbTestText.Text = key == null ? "Bind the steering first, or pick a device." : "That device is not connected.";
+            FfbTestText.Text = key == null && choice?.Unresolved == null ? "Bind the steering first, or pick a device." : "That device is not connected.";
             FfbTestText.SetResourceReference(TextBlock.ForegroundProperty, "ErrorTextBrush");
             return;
         }
@@ -1038,8 +1039,8 @@ public partial class WheelSetupView
 
     private void UpdateStatus()
     {
-        // Precedence: an error, then an open capture, then info, then a missing steering binding,
-        // then saved or unsaved.
+        // Precedence: an error, then an open capture (unless adding an input, whose guidance is
+        // info), then info, then a missing steering binding, then saved or unsaved.
         if (error != null)
         {
             StatusText!.Text = error;
@@ -1048,7 +1049,7 @@ public partial class WheelSetupView
         }
         StatusText!.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
 
-        if (capture != null)
+        if (capture != null && !addingInput)
         {
             StatusText.Text = guided ? "Guided setup: " + capture.Item.Label + "." : "Binding " + capture.Item.Label + ".";
             return;

@@ -45,7 +45,7 @@ public sealed class GameConfigTests
             "no assignment",
             "= 1",
             "number = 43",
-            "[input]",
+            "[graphics]",
             "after = 1"));
 
         var values = GameConfig.Read(file);
@@ -56,6 +56,21 @@ public sealed class GameConfigTests
             ["literal"] = "C:\\raw\\path",
             ["number"] = "43",
         }, values);
+    }
+
+    [Fact]
+    public void UnderAnInputHeaderThatTableIsReadAndUpdated()
+    {
+        var file = TempFile("version = 3\n[input]\nwheel_900 = false\ntelemetry_udp = false\n[graphics]\ntelemetry_udp = true\n");
+
+        Assert.Equal(new Dictionary<string, string> { ["wheel_900"] = "false", ["telemetry_udp"] = "false" }, GameConfig.Read(file));
+
+        GameConfig.Update(file, [("telemetry_udp", "true"), ("wheel_steering", "\"\"")], backup: false);
+
+        Assert.Equal(
+            "version = 3\n[input]\nwheel_900 = false\ntelemetry_udp = true\n"
+            + "# Set by the DraleTro launcher's wheel screen\nwheel_steering = \"\"\n[graphics]\ntelemetry_udp = true\n",
+            File.ReadAllText(file));
     }
 
     [Fact]

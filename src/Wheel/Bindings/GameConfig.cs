@@ -100,10 +100,12 @@ public static class GameConfig
     public static Dictionary<string, string> Read(string file)
     {
         var values = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var raw in File.ReadAllLines(file))
+        var all = File.ReadAllLines(file);
+        // From the [input] header on, or from the file start when there is none.
+        foreach (var raw in all.Skip(Array.FindIndex(all, line => line.Trim() == "[input]") + 1))
         {
             var line = raw.Trim();
-            // Stops at the first section header, so same-named keys in later tables are never
+            // Stops at the next section header, so same-named keys in later tables are never
             // read.
             if (line.StartsWith('[')) break;      // only [input] matters here
             if (line.Length == 0 || line.StartsWith('#')) continue;
@@ -173,15 +175,17 @@ public static class GameConfig
         // Drops the empty piece after the final newline so writing back doesn't add a blank line.
         if (text.Count > 0 && text[^1].Length == 0) text.RemoveAt(text.Count - 1);
 
-        // The settings run to the first section header (or file end).
-        var inputStart = text.FindIndex(line => line.TrimStart().StartsWith('['));
+        // The settings run from the [input] header (or the file start when there is none) to the
+        // next section header (or file end).
+        var inputHeader = text.FindIndex(line => line.Trim() == "[input]");
+        var inputStart = text.FindIndex(inputHeader + 1, line => line.TrimStart().StartsWith('['));
         if (inputStart < 0) inputStart = text.Count;
 
         var missing = new List<string>();
         foreach (var (key, value) in lines)
         {
             var replaced = false;
-            for (var i = 0; i < inputStart; i++)
+            for (var i = inputHeader + 1; i < inputStart; i++)
             {
                 var trimmed = text[i].Trim();
                 // The prefix test plus the '=' check stop "telemetry_udp" matching

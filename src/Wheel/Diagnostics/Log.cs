@@ -41,7 +41,7 @@ public static class Log
             return;
         }
 
-        string[] args = [];
+        string[] args = Environment.GetCommandLineArgs()[1..];
 
         // the first directory that can actually be written to
         var candidates = new[] { directory ?? "", Path.GetTempPath() };
