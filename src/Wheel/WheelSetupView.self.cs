@@ -44,7 +44,7 @@ public partial class WheelSetupView
         }
 
         void Bind(string key)
-            => RowBind_Click(new System.Windows.Controls.Button { Tag = @set.Get(key) }, new RoutedEventArgs());
+            => RowBind_Click(new System.Windows.Controls.Button { Tag = set.Get(key) }, new RoutedEventArgs());
 
         // Without a detection the step stays open, so the next simulated input is offered to the
         // same row.
@@ -61,20 +61,20 @@ public partial class WheelSetupView
         static void Hat(nint p, byte v) => Sdl.SDL_SetJoystickVirtualHat(p, 0, v);
 
         nint wheel = 0, pedals = 0, box = 0;
-        uint wid = 0, pid = 0, bid = 0;
+        uint wheelId = 0, pedalsId = 0, boxId = 0;
         try
         {
-            wid = Sdl.AttachVirtual("Wheel Base", 0x1234, 0xbead, 2, 6, 16, 1);
-            pid = Sdl.AttachVirtual("SimJack Pro Pedals", 0x16d0, 0x0d5a, 0, 3, 4, 0);
-            bid = Sdl.AttachVirtual("Button Box", 0x1209, 0xb0b0, 0, 0, 12, 0);
+            wheelId = Sdl.AttachVirtual("Wheel Base", 0x1234, 0xbead, 2, 6, 16, 1);
+            pedalsId = Sdl.AttachVirtual("SimJack Pro Pedals", 0x16d0, 0x0d5a, 0, 3, 4, 0);
+            boxId = Sdl.AttachVirtual("Button Box", 0x1209, 0xb0b0, 0, 0, 12, 0);
             // Gives the device manager time to see the new joysticks. If Find still returns null,
             // the run fails here.
             await Task.Delay(700);
 
             // Read the virtual devices back through the same enumeration as the hardware.
-            wheel = (devices.Find(wid) ?? throw new InvalidOperationException("virtual wheel not opened")).Handle;
-            pedals = (devices.Find(pid) ?? throw new InvalidOperationException("virtual pedals not opened")).Handle;
-            box = (devices.Find(bid) ?? throw new InvalidOperationException("virtual button box not opened")).Handle;
+            wheel = (devices.Find(wheelId) ?? throw new InvalidOperationException("virtual wheel not opened")).Handle;
+            pedals = (devices.Find(pedalsId) ?? throw new InvalidOperationException("virtual pedals not opened")).Handle;
+            box = (devices.Find(boxId) ?? throw new InvalidOperationException("virtual button box not opened")).Handle;
             // Rest positions are set before any capture starts: two pedal axes at the bottom,
             // pedal axis 1 at the top and wheel axis 5 at the bottom.
             Axis(pedals, 0, -32768);
@@ -175,17 +175,17 @@ public partial class WheelSetupView
             // the log expects the capture to be closed.
             Button(wheel, 7, true);
             await Task.Delay(300);
-            log.Add($"single bind LB: {@set.Get("LB").BindingText}, capture open: {capture != null}, status: {StatusText!.Text}");
+            log.Add($"single bind LB: {set.Get("LB").BindingText}, capture open: {capture != null}, status: {StatusText!.Text}");
             Snap(outDir, "11-single-bind-button");
             Button(wheel, 7, false);
             await Task.Delay(200);
-            RowAdd_Click(new System.Windows.Controls.Button { Tag = @set.Get("LB") }, new RoutedEventArgs());
+            RowAdd_Click(new System.Windows.Controls.Button { Tag = set.Get("LB") }, new RoutedEventArgs());
             await Task.Delay(250);
             // The first press is taken as the second input. The second press checks that the live
             // view reports the row pressed from the box.
             Button(box, 9, true); await Task.Delay(300); Button(box, 9, false); await Task.Delay(200);
             Button(box, 9, true); await Task.Delay(150);
-            log.Add($"second input LB: {@set.Get("LB").BindingText}; pressed by the box: {@set.Get("LB").Pressed}");
+            log.Add($"second input LB: {set.Get("LB").BindingText}; pressed by the box: {set.Get("LB").Pressed}");
             Button(box, 9, false);
             await Task.Delay(150);
             // A second binding must survive into the saved config, not just the screen.
@@ -202,9 +202,9 @@ public partial class WheelSetupView
             log.Add($"single bind THROTTLE while held: capture open: {capture != null}");
             Axis(pedals, 2, -32768);
             await Task.Delay(600);
-            log.Add($"single bind THROTTLE after release: {@set.Get("THROTTLE").BindingText}, capture open: {capture != null}, status: {StatusText.Text}");
+            log.Add($"single bind THROTTLE after release: {set.Get("THROTTLE").BindingText}, capture open: {capture != null}, status: {StatusText.Text}");
             log.Add("status: " + StatusText.Text);
-            foreach (var item in @set.Items)
+            foreach (var item in set.Items)
             {
                 log.Add(item.Key + ": " + item.BindingText);
             }

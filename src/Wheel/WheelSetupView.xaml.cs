@@ -11,7 +11,7 @@ using Microsoft.Win32;
 using DraleTro.Launcher.Wheel.Bindings;
 using DraleTro.Launcher.Wheel.Diagnostics;
 using DraleTro.Launcher.Wheel.Input;
-using GhcType = DraleTro.Launcher.Wheel.Bindings.InputType;
+using InputType = DraleTro.Launcher.Wheel.Bindings.InputType;
 
 /// <summary>
 /// The wheel and pedal setup screen.
@@ -522,20 +522,20 @@ public partial class WheelSetupView
 
         var name = holder?.Name ?? candidate.Device?.Name;
         var source = name + " · " + candidate.Describe();
-        if (candidate.Type == GhcType.Axis) { source += " · rests at " + WheelMath.Signed(capture.Rest); }
+        if (candidate.Type == InputType.Axis) { source += " · rests at " + WheelMath.Signed(capture.Rest); }
         DetectText!.Text = "Detected: " + source;
 
         StepLive!.Visibility = Visibility.Visible;
         StepBar!.Value = item.Value;
         // The index check keeps an axis the device does not report from reading past the array.
         // The raw value is then 0.
-        var raw = holder != null && candidate.Type == GhcType.Axis && candidate.Index < holder.Axes.Length
+        var raw = holder != null && candidate.Type == InputType.Axis && candidate.Index < holder.Axes.Length
             ? holder.Axes[candidate.Index] : (short)0;
-        StepValue!.Text = candidate.Type == GhcType.Axis
+        StepValue!.Text = candidate.Type == InputType.Axis
             ? item.ValueText + "   raw " + WheelMath.Signed(raw)
             : item.Pressed ? "pressed" : "released";
 
-        StepInvert!.Visibility = candidate.Type == GhcType.Axis ? Visibility.Visible : Visibility.Collapsed;
+        StepInvert!.Visibility = candidate.Type == InputType.Axis ? Visibility.Visible : Visibility.Collapsed;
         StepInvert.IsChecked = candidate.Inverted;
 
         string? warning = null;
@@ -567,7 +567,7 @@ public partial class WheelSetupView
         // Guided steps wait for Next or Enter instead.
         if (guided || capture?.Candidate is not { } candidate) { return; }
 
-        if (candidate.Type == GhcType.Axis)
+        if (candidate.Type == InputType.Axis)
         {
             // An axis is only taken once it is back at rest and has stayed there for a
             // moment, and never while it rests mid-range.
@@ -681,7 +681,7 @@ public partial class WheelSetupView
     {
         addingInput = false;
         // Read before guided is cleared. Only a guided run gets the "All set" message.
-        var was = guided;
+        var wasGuided = guided;
         capture = null;
         guided = false;
         pulse.Stop(ListenDot!);
@@ -689,7 +689,7 @@ public partial class WheelSetupView
         StepPanel!.Visibility = Visibility.Collapsed;
         GuidedIcon!.Text = "\uE768";
         GuidedLabel!.Text = "Start guided setup";
-        if (finished && was)
+        if (finished && wasGuided)
         {
             info = "All set. Check the live view: turn the wheel, press the pedals and buttons. Then Save to game.";
         }

@@ -178,14 +178,14 @@ public static class GameConfig
         // The settings run from the [input] header (or the file start when there is none) to the
         // next section header (or file end).
         var inputHeader = text.FindIndex(line => line.Trim() == "[input]");
-        var inputStart = text.FindIndex(inputHeader + 1, line => line.TrimStart().StartsWith('['));
-        if (inputStart < 0) inputStart = text.Count;
+        var inputEnd = text.FindIndex(inputHeader + 1, line => line.TrimStart().StartsWith('['));
+        if (inputEnd < 0) inputEnd = text.Count;
 
         var missing = new List<string>();
         foreach (var (key, value) in lines)
         {
             var replaced = false;
-            for (var i = inputHeader + 1; i < inputStart; i++)
+            for (var i = inputHeader + 1; i < inputEnd; i++)
             {
                 var trimmed = text[i].Trim();
                 // The prefix test plus the '=' check stop "telemetry_udp" matching
@@ -203,7 +203,7 @@ public static class GameConfig
         {
             // The header line is added on each save that appends missing keys.
             missing.Insert(0, "# Set by the DraleTro launcher's wheel screen");
-            text.InsertRange(inputStart, missing);
+            text.InsertRange(inputEnd, missing);
         }
 
         string? backupPath = null;
