@@ -64,9 +64,9 @@ public partial class WheelSetupView
         uint wheelId = 0, pedalsId = 0, boxId = 0;
         try
         {
-            wheelId = Sdl.AttachVirtual("Wheel Base", 0x1234, 0xbead, 2, 6, 16, 1);
-            pedalsId = Sdl.AttachVirtual("SimJack Pro Pedals", 0x16d0, 0x0d5a, 0, 3, 4, 0);
-            boxId = Sdl.AttachVirtual("Button Box", 0x1209, 0xb0b0, 0, 0, 12, 0);
+            wheelId = Sdl.AttachVirtual("Wheel Base", 0x1234, 0xbead, Sdl.JoystickTypeWheel, 6, 16, 1);
+            pedalsId = Sdl.AttachVirtual("SimJack Pro Pedals", 0x16d0, 0x0d5a, Sdl.JoystickTypeUnknown, 3, 4, 0);
+            boxId = Sdl.AttachVirtual("Button Box", 0x1209, 0xb0b0, Sdl.JoystickTypeUnknown, 0, 12, 0);
             // Gives the device manager time to see the new joysticks. If Find still returns null,
             // the run fails here.
             await Task.Delay(700);
@@ -133,7 +133,7 @@ public partial class WheelSetupView
             await Hold(() => Button(wheel, 6, true), () => Button(wheel, 6, false));
             await Hold(() => Button(pedals, 0, true), () => Button(pedals, 0, false));
             // D-pad directions are hat 0, not four buttons.
-            foreach (byte dir in new byte[] { 0b0001, 0b0100, 0b1000, 0b0010 })
+            foreach (var dir in new[] { WheelMath.HatUp, WheelMath.HatDown, WheelMath.HatLeft, WheelMath.HatRight })
             {
                 // Up, down, left and right in SDL's hat bits, each returned to centre (0) before
                 // the next.
@@ -149,7 +149,7 @@ public partial class WheelSetupView
             Axis(pedals, 0, 13106);
             Axis(pedals, 1, 13107);
             Button(wheel, 0, true);
-            Hat(wheel, 0b1000);                                 // left, so the readout differs
+            Hat(wheel, WheelMath.HatLeft);                      // left, so the readout differs
             await Task.Delay(400);
             Snap(outDir, "06-live-view");
 

@@ -910,13 +910,13 @@ public partial class WheelSetupView
     {
         if (loadingUi || !IsLoaded) { return; }
         var target = TelemetryTargetBox!.Text.Trim();
-        if (target.Length > 0 && !target.Contains(':')) { target += ":5300"; }
+        if (target.Length > 0 && !target.Contains(':')) { target += TelemetrySettings.DefaultPort; }
 
         telemetry.Enabled = TelemetryBox!.IsChecked == true;
         // Anything but index 1, including no selection, means Horizon.
         telemetry.Horizon = TelemetryFormatBox!.SelectedIndex != 1;
         telemetry.MovingOnly = MovingOnlyBox!.IsChecked == true;
-        telemetry.Target = target.Length > 0 ? target : "127.0.0.1:5300";
+        telemetry.Target = target.Length > 0 ? target : TelemetrySettings.DefaultTarget;
         // The normalised target is written back so the box shows what was saved.
         TelemetryTargetBox!.Text = telemetry.Target;
 
