@@ -237,19 +237,18 @@ public partial class WheelSetupView
     private void Snap(string dir, string name)
     {
         UpdateLayout();
-        var view = this;
         var dpi = VisualTreeHelper.GetDpi(this);
         // Sized in device pixels: a view 1000 wide at 150% scaling renders 1500 pixels wide.
         var bmp = new RenderTargetBitmap(
-            (int)(view.ActualWidth * dpi.DpiScaleX), (int)(view.ActualHeight * dpi.DpiScaleY),
+            (int)(ActualWidth * dpi.DpiScaleX), (int)(ActualHeight * dpi.DpiScaleY),
             dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
         var dv = new DrawingVisual();
         using (var dc = dv.RenderOpen())
         {
             // The window brush goes underneath so parts the view leaves unpainted do not come out
             // transparent in the PNG.
-            dc.DrawRectangle((Brush)FindResource("WindowBrush"), null, new(0, 0, view.ActualWidth, view.ActualHeight));
-            dc.DrawRectangle(new VisualBrush(view), null, new(0, 0, view.ActualWidth, view.ActualHeight));
+            dc.DrawRectangle((Brush)FindResource("WindowBrush"), null, new(0, 0, ActualWidth, ActualHeight));
+            dc.DrawRectangle(new VisualBrush(this), null, new(0, 0, ActualWidth, ActualHeight));
         }
         bmp.Render(dv);
         var png = new PngBitmapEncoder();
